@@ -52,6 +52,10 @@ namespace WinUserSync.Agent
         public AgentTask? Task { get; set; }
     }
 
+    public sealed class EmptyData
+    {
+    }
+
     public sealed class AgentTask
     {
         [JsonPropertyName("id")]
@@ -213,6 +217,34 @@ if ($null -eq $u) {{
             // Standard error is preferred for failures. Standard output is used when standard
             // error is blank.
             return (false, string.IsNullOrWhiteSpace(stderr) ? stdout : stderr);
+        }
+    }
+
+    /// <summary>
+    /// This builds the signature headers. The signature is an HMAC-SHA256, keyed with the node
+    /// secret, of the sign version, node key, timestamp, nonce, method, path and the SHA-256 of the
+    /// JSON body, joined by newlines.
+    /// </summary>
+    public static class SignedValueBuilder
+    {
+        private static readonly JsonSerializerOptions _jsonOptions = new(JsonSerializerDefaults.Web);
+
+        public static (string Timestamp, string Nonce, string SignVersion, string Signature) Create(
+            string nodeKey,
+            string nodeSecret,
+            string method,
+            string path,
+            object? body)
+        {
+            const string signVersion = "v1";
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+            var nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+            var json = body is null ? "" : JsonSerializer.Serialize(body, _jsonOptions);
+            var bodyHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(json)));
+            var signed = string.Join("\n", signVersion, nodeKey, timestamp, nonce, method.ToUpperInvariant(), path, bodyHash);
+            var signature = Convert.ToHexStringLower(
+                HMACSHA256.HashData(Encoding.UTF8.GetBytes(nodeSecret), Encoding.UTF8.GetBytes(signed)));
+            return (timestamp, nonce, signVersion, signature);
         }
     }
 
