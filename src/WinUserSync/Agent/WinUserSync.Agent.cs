@@ -17,7 +17,7 @@ namespace WinUserSync.Agent
         public string ApiBaseUrl { get; set; } = "";
         public string NodeKey { get; set; } = "";
         public string NodeSecret { get; set; } = "";
-        public string[] Capabilities { get; set; } = ["local_users", "ad_users"];
+        public string[] Capabilities { get; set; } = ["local_users"];
         /// <summary>
         /// This delay is used both after a pull that returns no task and after any failed
         /// iteration.
@@ -204,8 +204,12 @@ if ($null -eq $u) {{
             // Cancellation surfaces as an exception, which the Worker catches.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(_options.CommandTimeoutSeconds));
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+            // Cancellation also kills the script with its child processes. Both streams are read at
+            // once, so a script that fills one pipe can't block on it.
+            using var kill = linked.Token.Register(() => process.Kill(entireProcessTree: true));
+            var stderrRead = process.StandardError.ReadToEndAsync(linked.Token);
             var stdout = await process.StandardOutput.ReadToEndAsync(linked.Token);
-            var stderr = await process.StandardError.ReadToEndAsync(linked.Token);
+            var stderr = await stderrRead;
             await process.WaitForExitAsync(linked.Token);
 
             // Success is decided only by the exit code, and standard output becomes the message.
