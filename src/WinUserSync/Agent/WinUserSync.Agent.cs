@@ -144,12 +144,12 @@ namespace WinUserSync.Agent
         /// user, only fields with non-empty values are applied, so an empty password or name leaves
         /// the current value unchanged.
         /// </summary>
-        private static string BuildLocalUserScript(UserPayload p)
+        private static string BuildLocalUserScript(UserPayload payload)
         {
-            var username = EscapePs(p.Username);
-            var fullName = EscapePs(p.FullName ?? "");
-            var description = EscapePs(p.Description ?? "");
-            var password = EscapePs(p.Password ?? "");
+            var username = EscapePs(payload.Username);
+            var fullName = EscapePs(payload.FullName ?? "");
+            var description = EscapePs(payload.Description ?? "");
+            var password = EscapePs(payload.Password ?? "");
 
             return $@"
 Import-Module Microsoft.PowerShell.LocalAccounts
